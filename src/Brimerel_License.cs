@@ -927,8 +927,7 @@ namespace License
             {
                 string key = String.Format("{0:00}", c);
                 string str1 = reg_key.GetValue(key).ToString();
-                if (!string.IsNullOrEmpty(str1) && !string.IsNullOrWhiteSpace(str1))
-                    keyparts.Add(str1);
+                keyparts.Add(str1);
             }
 
 
@@ -937,11 +936,6 @@ namespace License
             char[] reve = result.ToCharArray();
             Array.Reverse(reve);
             string rev11 = new string(reve);
-            string end_str = reg_key.GetValue("04").ToString();
-            if (string.IsNullOrEmpty(end_str) || string.IsNullOrWhiteSpace(end_str))
-            {
-                rev11 = rev11 + "/";
-            }
             string result11 = Decrypt(rev11);
             var k = decrypt(result11);
             string[] keys1 = k.Split('#');
