@@ -149,9 +149,9 @@ namespace License.Tests
         [Fact]
         public void Validate_accepts_a_one_year_key_that_holds_two_slashes()
         {
-            var email = Enumerable.Range(0, 10000).Select(i => "user" + i + "@example.com").First(e => Generated(e, false, "Forensic").Contains("//"));
-            var key = Generated(email, false, "Forensic");
-            Shown(() => new Brimerel_License().Activate(email, key, Company, Product, "1.0"));
+            var found = Enumerable.Range(0, 10000).Select(i => "user" + i + "@example.com")
+                .Select(email => new { email, key = Generated(email, false, "Forensic") }).First(g => g.key.Contains("//"));
+            Shown(() => new Brimerel_License().Activate(found.email, found.key, Company, Product, "1.0"));
 
             var license = Validated();
             Assert.True(license.IsActivated);
