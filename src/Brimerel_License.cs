@@ -213,15 +213,8 @@ namespace License
             }
         }
 
-        public void Generate(string a1, string a2, string a3, string a4, string a5, bool a6, DateTime a7)
+        public void Generate(string emailAddress, string companyName, string productName, string version, string licensetype, bool lifetime, DateTime date)
         {
-            var emailAddress = a1;
-            var companyName = a2;
-            var productName = a3;
-            var version = a4;
-            var licensetype = a5;
-            var lifetime = a6;
-
             EmailAddress = emailAddress;
             CompanyName = companyName;
             ProductName = productName;
@@ -642,13 +635,8 @@ namespace License
             return reg_key;
         }
 
-        public void Activate(string a1, string a2, string a3, string a4, string a5)
+        public void Activate(string email_address, string activation_key, string companyname, string productname, string version)
         {
-            var email_address = a1;
-            var activation_key = a2;
-            var companyname = a3;
-            var productname = a4;
-            var version = a5;
             activate(email_address, activation_key,  companyname, productname, version);
         }
 
@@ -851,11 +839,8 @@ namespace License
             MessageBox.Show(ErrorMessage[6], productname, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
 
-        public void Validate(string a1, string a2, string a3)
+        public void Validate(string company, string product, string version)
         {
-            var company = a1;
-            var product = a2;
-            var version = a3;
             validate(company, product, version);
         }
 
