@@ -337,7 +337,7 @@ namespace License
 
                     Signature = Convert.ToBase64String(symmetricStream.ToArray());
 
-                    var symmetricKey2 = new MemoryStream();
+                    var symmetricStream2 = new MemoryStream();
                     using (var cryptoStream = new CryptoStream(symmetricStream, symmetricKey.CreateEncryptor(keyBytes, saltValueBytes), CryptoStreamMode.Write))
                     {
                         using (var writer = new StreamWriter(cryptoStream))
@@ -346,7 +346,7 @@ namespace License
                         }
                     }
 
-                    var lt = Convert.ToBase64String(symmetricKey2.ToArray());
+                    var lt = Convert.ToBase64String(symmetricStream2.ToArray());
 
                     LicenseKey = FormatLicenseKey(GetMd5Sum(Signature));
 
@@ -529,14 +529,14 @@ namespace License
             else
                 keyArray = System.Text.Encoding.UTF8.GetBytes(key);
 
-            TripleDESCryptoServiceProvider hashTripledes = new TripleDESCryptoServiceProvider();
+            TripleDESCryptoServiceProvider tripleDes = new TripleDESCryptoServiceProvider();
 
-            hashTripledes.Key = keyArray;
-            hashTripledes.Mode = CipherMode.ECB;
-            hashTripledes.Padding = PaddingMode.PKCS7;
+            tripleDes.Key = keyArray;
+            tripleDes.Mode = CipherMode.ECB;
+            tripleDes.Padding = PaddingMode.PKCS7;
 
-            byte[] arrayResult = hashTripledes.CreateEncryptor().TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
-            hashTripledes.Clear();
+            byte[] arrayResult = tripleDes.CreateEncryptor().TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+            tripleDes.Clear();
             return Convert.ToBase64String(arrayResult, 0, arrayResult.Length);
 
         }
@@ -546,7 +546,7 @@ namespace License
 
             byte[] keyArray;
 
-            byte[] _cipherWithSignature = Convert.FromBase64String(cipherString); //_cipherWithSignature = cipher
+            byte[] toDecryptArray = Convert.FromBase64String(cipherString);
 
             System.Configuration.AppSettingsReader _SettingsReader = new System.Configuration.AppSettingsReader();
 
@@ -564,14 +564,14 @@ namespace License
                 keyArray = System.Text.Encoding.UTF8.GetBytes(key);
             }
 
-            TripleDESCryptoServiceProvider hashTripledes = new TripleDESCryptoServiceProvider();
+            TripleDESCryptoServiceProvider tripleDes = new TripleDESCryptoServiceProvider();
 
-            hashTripledes.Key = keyArray;
-            hashTripledes.Mode = CipherMode.ECB;
-            hashTripledes.Padding = PaddingMode.PKCS7;
+            tripleDes.Key = keyArray;
+            tripleDes.Mode = CipherMode.ECB;
+            tripleDes.Padding = PaddingMode.PKCS7;
 
-            byte[] arrayResult = (hashTripledes.CreateDecryptor().TransformFinalBlock(_cipherWithSignature, 0, _cipherWithSignature.Length));
-            hashTripledes.Clear();
+            byte[] arrayResult = (tripleDes.CreateDecryptor().TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length));
+            tripleDes.Clear();
 
             return Encoding.UTF8.GetString(arrayResult); //return value
         }
